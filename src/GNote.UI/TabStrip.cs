@@ -284,7 +284,7 @@ public sealed class TabStrip : Control
 
     private int Scale(int value)
     {
-        return Math.Max(1, (int)Math.Round(value * DeviceDpi / 96f));
+        return Math.Max(1, (int)Math.Round(value * DpiHelper.Of(this) / 96f));
     }
 
     /// <summary>Rectangle with rounded top corners, square bottom corners.</summary>

@@ -72,7 +72,7 @@ public sealed class TextCanvas : Control
         Controls.Add(_hScroll);
         Controls.Add(_vScroll);
 
-        _metrics.Rebuild(14f, DeviceDpi, null);
+        _metrics.Rebuild(14f, DpiHelper.Of(this), null);
         BackColor = _theme.Background;
         _ime = new ImeController(
             this,
@@ -366,7 +366,7 @@ public sealed class TextCanvas : Control
     private int PaintWidth => Math.Max(1, ClientSize.Width - (_vScroll.Visible ? _vScroll.Width : 0));
     private int PaintHeight => Math.Max(1, ClientSize.Height - (_hScroll.Visible ? _hScroll.Height : 0));
 
-    public void SetDocument(TextDocument? document, ViewState? state, TextEditor? editor = null)
+    public void SetDocument(TextDocument? document, ViewState? state = null, TextEditor? editor = null)
     {
         _document = document;
         _reader = document is null ? null : new LineReader(document.Buffer);
@@ -403,7 +403,7 @@ public sealed class TextCanvas : Control
 
     public void SetFontPixels(float pixels)
     {
-        _metrics.Rebuild(pixels, DeviceDpi, _fontFamily);
+        _metrics.Rebuild(pixels, DpiHelper.Of(this), _fontFamily);
         _firstVisibleRow = 0;
         RebuildWrapIndex();
         UpdateScrollBars();
@@ -413,7 +413,7 @@ public sealed class TextCanvas : Control
     public void SetFontFamily(string family)
     {
         _fontFamily = family ?? string.Empty;
-        _metrics.Rebuild(_metrics.FontPixels, DeviceDpi, _fontFamily);
+        _metrics.Rebuild(_metrics.FontPixels, DpiHelper.Of(this), _fontFamily);
         _firstVisibleRow = 0;
         RebuildWrapIndex();
         UpdateScrollBars();
@@ -436,18 +436,8 @@ public sealed class TextCanvas : Control
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        _metrics.Rebuild(_metrics.FontPixels, DeviceDpi, _fontFamily);
+        _metrics.Rebuild(_metrics.FontPixels, DpiHelper.Of(this), _fontFamily);
         UpdateScrollBars();
-    }
-
-    protected override void OnDpiChangedAfterParent(EventArgs e)
-    {
-        base.OnDpiChangedAfterParent(e);
-        _metrics.Rebuild(_metrics.FontPixels, DeviceDpi, _fontFamily);
-        _firstVisibleRow = 0;
-        RebuildWrapIndex();
-        UpdateScrollBars();
-        Invalidate();
     }
 
     protected override void OnResize(EventArgs e)

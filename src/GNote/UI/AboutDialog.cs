@@ -21,7 +21,7 @@ public sealed class AboutDialog : Form
         BackColor = Color.FromArgb(252, 252, 252);
         Font = new Font(Loc.UiFontFamily(), 9f);
 
-        float scale = DeviceDpi / 96f;
+        float scale = Rendering.DpiHelper.Of(this) / 96f;
         int S(int value) => (int)Math.Round(value * scale);
 
         int outer = S(24);

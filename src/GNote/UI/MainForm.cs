@@ -197,12 +197,6 @@ public sealed class MainForm : Form
         PositionFindPanel();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        RebuildFormatIcons();
-    }
-
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
@@ -361,7 +355,7 @@ public sealed class MainForm : Form
     private void RebuildFormatIcons()
     {
         // 图标边长按当前显示器 DPI 换算成设备像素，高 DPI 下保持清晰和等大
-        var size = Math.Max(12, (int)Math.Round(18 * DeviceDpi / 96f));
+        var size = Math.Max(12, (int)Math.Round(18 * DpiHelper.Of(this) / 96f));
         _formatBar.ImageScalingSize = new Size(size, size);
         foreach (var (button, kind) in _formatButtons)
         {
