@@ -105,7 +105,7 @@ internal static class MarkdownInlineParser
             if (c == '!' && i + 1 < text.Length && text[i + 1] == '[' && TryReadLink(text, i + 1, out string imageLabel, out string _, out int imageNext))
             {
                 Flush();
-                string shownAlt = imageLabel.Length == 0 ? "[图片]" : "[图片：" + imageLabel + "]";
+                string shownAlt = imageLabel.Length == 0 ? GNote.App.Loc.TS("[图片]") : GNote.App.Loc.Format("[图片：{0}]", imageLabel);
                 runs.Add(new MdRun(shownAlt, MdStyle.Plain));
                 i = imageNext;
                 continue;

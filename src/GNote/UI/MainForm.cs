@@ -740,7 +740,7 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, ex.Message, Loc.TS("打开失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, Loc.TS(ex.Message), Loc.TS("打开失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally
         {
@@ -829,7 +829,7 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, ex.Message, Loc.TS("保存失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, Loc.TS(ex.Message), Loc.TS("保存失败"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
         finally

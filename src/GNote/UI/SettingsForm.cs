@@ -337,7 +337,7 @@ public sealed class SettingsForm : Form
         _language.BeginUpdate();
         _language.Items.Clear();
         foreach (var (code, label) in Loc.Languages)
-            _language.Items.Add(code.Length == 0 ? Loc.TS("跟随系统") + "（" + Loc.DisplayName(null) + "）" : label);
+            _language.Items.Add(code.Length == 0 ? Loc.Format("跟随系统（{0}）", Loc.DisplayName(null)) : label);
         _language.EndUpdate();
         _language.SelectedIndex = Math.Clamp(selected, 0, Loc.Languages.Length - 1);
     }

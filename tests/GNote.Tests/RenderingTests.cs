@@ -1,0 +1,37 @@
+using GNote.App;
+using GNote.Rendering;
+using Xunit;
+
+namespace GNote.Tests;
+
+public class RenderingTests
+{
+    [Fact]
+    public void ZoomChangesFontPixelsAndRowHeightAndNeverReachesZero()
+    {
+        using var canvas = new TextCanvas();
+        canvas.SetFontPixels(12f);
+        int small = canvas.Metrics.LineHeight;
+        canvas.SetFontPixels(24f);
+        Assert.Equal(24f, canvas.FontPixels);
+        Assert.True(canvas.Metrics.LineHeight > small);
+        Assert.True(canvas.Metrics.CharWidth > 1f);
+
+        for (int i = 0; i < 40; i++) canvas.SetFontPixels(canvas.FontPixels - 1f);
+        Assert.True(canvas.FontPixels > 0f && canvas.Metrics.LineHeight > 0);
+    }
+
+    [Fact]
+    public void WrapCheckShowsWrappedRowsScrollBarAndSelection()
+    {
+        Assert.Equal(0, SelfTest.RunWrapCheck());
+        var log = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "gnote-wrapcheck.log"))
+            .Select(line => line.Split(['='], 2))
+            .ToDictionary(pair => pair[0].Trim(), pair => pair.Length > 1 ? pair[1].Trim() : "");
+        Assert.Equal("200", log["lines"]);
+        Assert.Contains("visible:True enabled:True", log["vscroll"]);
+        Assert.NotEqual("0", log["select len"]);
+        Assert.NotEqual("(0:0)", log["hit(120,80)"]);
+        Assert.NotEqual("none", log["sel rect"]);
+    }
+}
