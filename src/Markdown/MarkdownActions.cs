@@ -99,7 +99,7 @@ internal static class MarkdownActions
         }
 
         if (!canvas.TryGetSelectionOffsets(out long start, out long end)) return;
-        string body = canvas.GetTextRange(start, end - start).Replace("\r\n", "\n").Replace('\r', '\n');
+        string body = canvas.GetTextRange(start, end - start).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", document.Eol);
         string block = "```" + document.Eol + body + document.Eol + "```";
         canvas.ReplaceOffsets(start, end, block, start + document.BufferEncoding.GetByteCount(block));
     }

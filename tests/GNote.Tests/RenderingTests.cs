@@ -24,14 +24,17 @@ public class RenderingTests
     [Fact]
     public void WrapCheckShowsWrappedRowsScrollBarAndSelection()
     {
-        Assert.Equal(0, SelfTest.RunWrapCheck());
+        string path = Path.Combine(Path.GetTempPath(), "gnote-wrap-long.txt");
+        File.WriteAllText(path, string.Concat(Enumerable.Range(1, 200).Select(i => $"第 {i} 行：" + new string('长', 120) + "\r\n")));
+        Assert.Equal(0, SelfTest.RunWrapCheck(path));
         var log = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "gnote-wrapcheck.log"))
             .Select(line => line.Split(['='], 2))
             .ToDictionary(pair => pair[0].Trim(), pair => pair.Length > 1 ? pair[1].Trim() : "");
-        Assert.Equal("200", log["lines"]);
+        Assert.Equal("201", log["lines"]);
         Assert.Contains("visible:True enabled:True", log["vscroll"]);
+        Assert.StartsWith("(0:", log["hit(120,40)"]);   // the second visual row still belongs to line 0
         Assert.NotEqual("0", log["select len"]);
-        Assert.NotEqual("(0:0)", log["hit(120,80)"]);
-        Assert.NotEqual("none", log["sel rect"]);
+        Assert.Contains("@y", log["sel rect"]);
+        File.Delete(path);
     }
 }
