@@ -86,7 +86,8 @@ public class EditingTests
         Assert.Equal(@"3 bullet   : # 标题一行\r\n- **第二行文字**\r\n- 第三行", log[2]);
         Assert.Equal(@"4 toggle   : # 标题一行\r\n**第二行文字**\r\n第三行", log[3]);
         Assert.Equal(@"5 code     : # 标题一行\r\n```\r\n**第二行文字**\r\n第三行\r\n```", log[4]);
-        Assert.Equal(@"6 table    : # 标题一行\r\n```\r\n**第二行文字**\r\n第三行\r\n```\r\n| 列 1 | 列 2 |\r\n| --- | --- |\r\n| 内容 | 内容 |", log[5]);
+        string cell = Loc.TS("内容");
+        Assert.Equal(log[4].Replace("5 code ", "6 table") + $@"\r\n| {Loc.TS("列 1")} | {Loc.TS("列 2")} |\r\n| --- | --- |\r\n| {cell} | {cell} |", log[5]);
         Assert.Equal(log[4].Substring(13), log[6].Substring(13));
     }
 }

@@ -797,6 +797,8 @@ public sealed class TextCanvas : Control
 
     protected override bool IsInputKey(Keys keyData) => true;
 
+    protected override bool IsInputChar(char charCode) => true;   // Mono 否则把字母当作菜单助记键
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);

@@ -66,6 +66,7 @@ public sealed class MainForm : Form
         _canvas.Dock = DockStyle.Fill;
         _canvas.CaretChanged += (_, _) => UpdateStatus();
         _canvas.ViewChanged += (_, _) => UpdateStatus();
+        _canvas.AllowDrop = true;
         _canvas.DragEnter += OnDragEnter;
         _canvas.DragDrop += OnDragDrop;
 
@@ -625,6 +626,7 @@ public sealed class MainForm : Form
         {
             _preview.Unload();
             _canvas.BringToFront();
+            _canvas.Focus();   // Mono 隐藏带焦点的控件时不会把焦点移走
         }
         if (_findPanel.Visible)
         {
@@ -1366,6 +1368,7 @@ public sealed class MainForm : Form
     private void ApplyTheme(bool dark)
     {
         _darkMode = dark;
+        _settings.DarkMode = dark;
         var theme = dark ? TextTheme.Dark : TextTheme.Light;
         _theme = theme;
         _canvas.Theme = theme;
