@@ -74,6 +74,7 @@ public sealed class MainForm : Form
         _preview.Visible = false;
 
         _tabs.Attach(_workspace);
+        _workspace.Changed += (_, _) => UpdateStatus();   // 拖动换位后「标签 n/m」随之更新
         _tabs.TabActivated += SwitchToTab;
         _tabs.TabCloseRequested += CloseTab;
         _tabs.NewTabRequested += NewDocument;
@@ -482,6 +483,7 @@ public sealed class MainForm : Form
 
     private void NewDocument()
     {
+        SaveActiveView();   // 新标签接手画布之前，先记下当前标签的光标与滚动
         var document = TextDocument.CreateNew();
         document.EncodingKind = _settings.DefaultEncoding;
         Subscribe(document);
@@ -727,6 +729,7 @@ public sealed class MainForm : Form
         try
         {
             UseWaitCursor = true;
+            SaveActiveView();
             var document = TextDocument.Open(path);
             Subscribe(document);
             var insertAt = _workspace.ActiveIndex >= 0 ? _workspace.ActiveIndex + 1 : -1;
@@ -1107,8 +1110,8 @@ public sealed class MainForm : Form
             return;
         }
         var document = tab.Document;
-        var caret = _canvas.Caret;
-        var hit = TextSearch.FindNext(document, pattern, caret.Line, caret.Column, options, backward, CancellationToken.None);
+        var (line, column) = SearchStart(document, backward);
+        var hit = TextSearch.FindNext(document, pattern, line, column, options, backward, CancellationToken.None);
         if (hit is null)
         {
             hit = backward
@@ -1121,6 +1124,17 @@ public sealed class MainForm : Form
             return;
         }
         SelectHit(hit.Value);
+    }
+
+    // 向后从选区末尾、向前从选区开头查起（不再命中当前选中的匹配）；列按行内字符数计，不是显示列
+    private (long Line, int Column) SearchStart(TextDocument document, bool backward)
+    {
+        if (!_canvas.TryGetSelectionOffsets(out var start, out var end)
+            || !document.TryGetLineOfOffset(backward ? start : end, out var line, out var lineStart))
+        {
+            return (_canvas.Caret.Line, _canvas.Caret.Column);
+        }
+        return (line, _canvas.GetTextRange(lineStart, (backward ? start : end) - lineStart).Length);
     }
 
     private void SelectHit(SearchHit hit)
