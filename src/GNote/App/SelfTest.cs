@@ -476,7 +476,11 @@ internal static class SelfTest
     private static void SaveSnapshot(Control control, string path)
     {
         if (control.Width <= 0 || control.Height <= 0) return;
-        if (control is Form form && Type.GetType("Mono.Runtime") is not null) { SaveScreenSnapshot(form, path); return; } // Mono 的 DrawToBitmap 不画子控件
+        if (control is Form form && Type.GetType("Mono.Runtime") is not null)
+        {
+            SaveScreenSnapshot(form, path);   // Mono 的 DrawToBitmap 不画子控件，窗口按屏幕抓取
+            return;
+        }
         using var bitmap = new Bitmap(control.Width, control.Height);
         control.DrawToBitmap(bitmap, new Rectangle(0, 0, control.Width, control.Height));
         bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
