@@ -18,6 +18,7 @@ public sealed class MainFormTests : IDisposable
     {
         Loc.SetLanguage("zh-Hans");
         Directory.CreateDirectory(_dir);
+        Assert.StartsWith(Path.GetTempPath(), AppPaths.DataDirectory);   // never the user's own settings
         if (Directory.Exists(AppPaths.DataDirectory))
             Directory.Delete(AppPaths.DataDirectory, true);
         var settings = AppSettings.Load();
