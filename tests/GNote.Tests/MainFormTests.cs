@@ -35,10 +35,10 @@ public sealed class MainFormTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private string File(string name, string text, Encoding? encoding = null)
+    private string File(string name, string text)
     {
         string path = Path.Combine(_dir, name);
-        System.IO.File.WriteAllText(path, text, encoding ?? new UTF8Encoding(false));
+        System.IO.File.WriteAllText(path, text, new UTF8Encoding(false));
         return path;
     }
 
@@ -98,6 +98,29 @@ public sealed class MainFormTests : IDisposable
     private static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root.Controls.OfType<T>().FirstOrDefault(match) ?? root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null);
 
+    private static T Control<T>(Control root, string text) where T : Control => Find<T>(root, c => c.Text == Loc.TS(text))!;
+
+    private static void Press(Control dialog, string text) => Control<Button>(dialog, text).PerformClick();
+
+    /// <summary>Fills in Mono's file dialog (the name box holds the proposed name) and accepts it.</summary>
+    private static void ChooseFile(string proposed, string path) => Answer(dialog =>
+    {
+        Find<ComboBox>(dialog, box => box.Text == proposed)!.Text = path;
+        ((Button)dialog.AcceptButton!).PerformClick();
+        return true;
+    });
+
+    /// <summary>Opens Settings from the File menu and lets <paramref name="edit"/> work the dialog's controls.</summary>
+    private static void Settings(MainForm form, Action<SettingsForm> edit)
+    {
+        Answer(dialog =>
+        {
+            edit((SettingsForm)dialog);
+            return true;
+        });
+        Click(form, "设置(&P)…");
+    }
+
     private static TextCanvas Canvas(MainForm form) => Child<TextCanvas>(form);
 
     private static string Text(MainForm form) => Canvas(form).GetTextRange(0, form.ActiveDocumentForTest!.TotalLength);
@@ -118,15 +141,6 @@ public sealed class MainFormTests : IDisposable
         Assert.Contains("标签 1/1", empty.StatusTextForTest);
         Assert.Null(empty.ActiveDocumentForTest!.FilePath);
     }
-
-    /// <summary>Fills in Mono's file dialog (the name box holds the proposed name) and accepts it.</summary>
-    private static void ChooseFile(string proposed, string path) => Answer(dialog =>
-    {
-        var name = Child<ComboBox>(dialog).Parent!.Controls.OfType<ComboBox>().First(box => box.Text == proposed);
-        name.Text = path;
-        ((Button)dialog.AcceptButton!).PerformClick();
-        return true;
-    });
 
     [Fact]
     public void NewSaveSaveAsAndCloseAskAboutUnsavedChanges()
@@ -369,21 +383,6 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal("行 2，列 2", Child<StatusStrip>(form).Items[0].Text);
     }
 
-    /// <summary>Opens Settings from the File menu and lets <paramref name="edit"/> work the dialog's controls.</summary>
-    private static void Settings(MainForm form, Action<SettingsForm> edit) 
-    {
-        Answer(dialog =>
-        {
-            edit((SettingsForm)dialog);
-            return true;
-        });
-        Click(form, "设置(&P)…");
-    }
-
-    private static T Control<T>(Control root, string text) where T : Control => Find<T>(root, c => c.Text == Loc.TS(text))!;
-
-    private static void Press(Control dialog, string text) => Control<Button>(dialog, text).PerformClick();
-
     [Fact]
     public void SettingsTakeEffectOnOkAndAreKeptWhileCancelChangesNothing()
     {
@@ -481,10 +480,8 @@ public sealed class MainFormTests : IDisposable
         var noSession = Start(a);                                 // its settings: save nothing on exit
         noSession.Close();
         Pump();
-        Assert.Empty(Directory.GetFiles(SessionStoreSnapshots()));
+        Assert.Empty(Directory.GetFiles(GNote.Services.SessionStore.SnapshotDirectory));
     }
-
-    private static string SessionStoreSnapshots() => GNote.Services.SessionStore.SnapshotDirectory;
 
     [Fact]
     public void AboutShowsNameVersionAndText()

@@ -85,7 +85,7 @@ internal sealed class MarkdownView : Control
             {
                 LineReader reader = _document.CreateLineReader(0, offset, _document.LineCount);
                 while (reader.MoveNext())
-                    lines.Add(_document.DecodeLine(reader.Bytes).TrimEnd('\r', '\n').Replace("\t", "    "));
+                    lines.Add(_document.DecodeLine(reader.Bytes).Replace("\t", "    "));
             }
             _sourceLines = lines.Count;
             _blocks = MarkdownBlockParser.Parse(lines);
