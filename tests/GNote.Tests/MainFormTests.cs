@@ -460,19 +460,29 @@ public sealed class MainFormTests : IDisposable
         string a = File("a.txt", "one\r\ntwo\r\nthree");
         var form = Start(a);
         Canvas(form).GoToLine(2);
+        Canvas(form).InsertString("3");
         Click(form, "新建标签(&N)");
         Canvas(form).InsertString("unsaved");
-        Reply(DialogResult.No);
+        var answers = new Queue<DialogResult>([DialogResult.Yes, DialogResult.No]);   // save a.txt at the exit prompt, not the new tab
+        Form? answered = null;
+        Answer(dialog =>
+        {
+            if (dialog != answered)
+                (answered = dialog).DialogResult = answers.Dequeue();
+            return answers.Count == 0;
+        });
         form.Close();
         Pump();
+        Assert.Equal("one\r\ntwo\r\n3three", System.IO.File.ReadAllText(a));
 
         var again = Start();
+        Assert.Equal(a, again.ActiveDocumentForTest!.FilePath);   // the tab saved at the prompt, shown last
+        Assert.False(again.ActiveDocumentForTest!.IsDirty);
+        Assert.Equal(new TextPosition(2, 1), Canvas(again).Caret);
+        Click(again, "下一个标签");
         Assert.Contains("标签 2/2", again.StatusTextForTest);
         Assert.Equal("unsaved", Text(again));
         Assert.True(again.ActiveDocumentForTest!.IsDirty);
-        Click(again, "上一个标签");
-        Assert.Equal(a, again.ActiveDocumentForTest!.FilePath);
-        Assert.Equal(new TextPosition(2, 0), Canvas(again).Caret);
 
         var settings = AppSettings.Load();
         settings.SaveSessionOnExit = false;

@@ -448,14 +448,6 @@ public sealed class MainForm : Form
         _settings.Save();
         _recent.SetCapacity(_settings.RecentFileCount);
         _recent.Save();
-        if (_settings.SaveSessionOnExit)
-        {
-            SaveSession();
-        }
-        else
-        {
-            SessionStore.ClearSnapshots();
-        }
         foreach (var tab in _workspace.Tabs)
         {
             if (!tab.IsDirty)
@@ -477,6 +469,14 @@ public sealed class MainForm : Form
                     return;
                 }
             }
+        }
+        if (_settings.SaveSessionOnExit)
+        {
+            SaveSession();
+        }
+        else
+        {
+            SessionStore.ClearSnapshots();
         }
         _workspace.DisposeAll();
     }
