@@ -463,13 +463,11 @@ public sealed class MainFormTests : IDisposable
         Canvas(form).InsertString("3");
         Click(form, "新建标签(&N)");
         Canvas(form).InsertString("unsaved");
-        var answers = new Queue<DialogResult>([DialogResult.Yes, DialogResult.No]);   // save a.txt at the exit prompt, not the new tab
-        Form? answered = null;
-        Answer(dialog =>
+        Answer(dialog =>                                          // save a.txt at the exit prompt, not the new tab
         {
-            if (dialog != answered)
-                (answered = dialog).DialogResult = answers.Dequeue();
-            return answers.Count == 0;
+            dialog.DialogResult = DialogResult.Yes;
+            Reply(DialogResult.No);
+            return true;
         });
         form.Close();
         Pump();
