@@ -24,6 +24,10 @@ public class EditingTests
 
     private static string All(TextCanvas canvas) => canvas.GetTextRange(0, canvas.Document!.TotalLength);
 
+    private static void Key(TextCanvas canvas, Keys key) =>
+        typeof(TextCanvas).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(canvas, [new KeyEventArgs(key)]);
+
     [Fact]
     public void TypingThenUndoAndRedoRestoreTextAndCaret()
     {
@@ -54,6 +58,55 @@ public class EditingTests
             canvas.InsertString("!");
             Assert.False(canvas.Editor.Redo(out _));
             Assert.Equal("x!ab\r\n", All(canvas));
+        }
+    }
+
+    [Fact]
+    public void BackspaceAndDeleteRemoveWholeCharactersAndLineBreaks()
+    {
+        var (form, canvas, document) = Open("a😀b😀c\r\nd\r\ne");
+        using (form)
+        using (document)
+        {
+            canvas.SelectByteRange(5, 5);   // right after the first emoji (four bytes)
+            Key(canvas, Keys.Back);
+            Assert.Equal("ab😀c\r\nd\r\ne", All(canvas));
+            canvas.SelectByteRange(2, 2);   // right before the second one
+            Key(canvas, Keys.Delete);
+            Assert.Equal("abc\r\nd\r\ne", All(canvas));
+
+            canvas.GoToLine(1);
+            Key(canvas, Keys.Back);         // at a line's start: the whole \r\n
+            Assert.Equal("abcd\r\ne", All(canvas));
+            Key(canvas, Keys.End);
+            Key(canvas, Keys.Delete);       // at a line's end
+            Assert.Equal("abcde", All(canvas));
+        }
+    }
+
+    [Fact]
+    public void CaretStaysInViewAlongALongLineAndAfterEditsInALargeWrappedFile()
+    {
+        var (form, canvas, document) = Open(new string('x', 500) + "\r\nshort");
+        using (form)
+        using (document)
+        {
+            Key(canvas, Keys.End);
+            Assert.True(canvas.HorizontalOffset > 0);
+            Key(canvas, Keys.Home);
+            Assert.Equal(0, canvas.HorizontalOffset);
+        }
+
+        // Over 512 KB the wrap index is not rebuilt per edit; a stale one must not steer the view.
+        (form, canvas, document) = Open(string.Concat(Enumerable.Repeat(new string('w', 100) + "\r\n", 6000)));
+        using (form)
+        using (document)
+        {
+            canvas.WordWrap = true;
+            canvas.SelectByteRange(document.TotalLength, document.TotalLength);
+            for (int i = 0; i < 50; i++) Key(canvas, Keys.Enter);
+            Assert.Equal(6050, canvas.Caret.Line);
+            Assert.InRange(canvas.Caret.Line - canvas.FirstVisibleLine, 0, canvas.VisibleLineCount - 1);
         }
     }
 

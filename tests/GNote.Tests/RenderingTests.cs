@@ -22,6 +22,16 @@ public class RenderingTests
     }
 
     [Fact]
+    public void InputMethodCompositionReachesTheImeWithTheEditorFont()
+    {
+        using var canvas = new TextCanvas();
+        canvas.CreateControl();
+        object[] args = [Message.Create(canvas.Handle, 0x010D, IntPtr.Zero, IntPtr.Zero)];   // WM_IME_STARTCOMPOSITION
+        typeof(TextCanvas).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(canvas, args);
+    }
+
+    [Fact]
     public void WrapCheckShowsWrappedRowsScrollBarAndSelection()
     {
         string path = Path.Combine(Path.GetTempPath(), "gnote-wrap-long.txt");

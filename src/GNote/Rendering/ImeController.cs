@@ -30,7 +30,7 @@ internal sealed class ImeController(Control owner, Func<Point> caretPoint, Func<
     private static extern bool ImmSetCompositionWindow(nint hIMC, ref COMPOSITIONFORM form);
 
     [DllImport("imm32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool ImmSetCompositionFont(nint hIMC, [In, MarshalAs(UnmanagedType.LPStruct)] object logFont);
+    private static extern bool ImmSetCompositionFont(nint hIMC, [In] LOGFONT logFont);
 
     public void HandleMessage(ref Message m)
     {

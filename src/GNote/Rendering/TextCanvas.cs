@@ -105,6 +105,8 @@ public sealed class TextCanvas : Control
             int next = Math.Clamp(value, 1, 16);
             if (next == _tabSize) return;
             _tabSize = next;
+            RebuildWrapIndex();
+            UpdateScrollBars();
             Invalidate();
         }
     }
@@ -161,6 +163,8 @@ public sealed class TextCanvas : Control
             if (_showLineNumbers == value) return;
             _showLineNumbers = value;
             UpdateGutterWidth();
+            RebuildWrapIndex();
+            UpdateScrollBars();
             Invalidate();
         }
     }
@@ -284,9 +288,15 @@ public sealed class TextCanvas : Control
     }
 
     // Rebuild only for small documents; never blocks the typing path on a huge file.
+    // A larger one drops its exact index (now stale) for the approximate total.
     private void RebuildWrapIndexForInteractive()
     {
-        if (_document is null || _document.Buffer.Length > 512L * 1024) return;
+        if (_document is null) return;
+        if (_document.Buffer.Length > 512L * 1024)
+        {
+            if (_wrapPrefix is not null) { _wrapPrefix = null; _wrapTotalRows = Math.Max(1, _document.LineCount); }
+            return;
+        }
         RebuildWrapIndex();
     }
 
@@ -765,7 +775,7 @@ public sealed class TextCanvas : Control
             long visibleColumns = Math.Max(1, (long)((PaintWidth - _gutterWidth - TextPadding) / Math.Max(1f, _metrics.CharWidth)));
             long maximumColumns = Math.Max(_maxVisibleLineWidth + 40, visibleColumns + 40);
             long maxPixels = Math.Max(0L, maximumColumns - visibleColumns) * Math.Max(1, (int)_metrics.CharWidth);
-            _hScroll.LargeChange = (int)Math.Min(int.MaxValue, visibleColumns);
+            _hScroll.LargeChange = (int)Math.Min(int.MaxValue, visibleColumns * Math.Max(1, (int)_metrics.CharWidth));
             _hScroll.Maximum = (int)Math.Min(int.MaxValue, maxPixels + _hScroll.LargeChange - 1L);
             _hScroll.Value = (int)Math.Clamp(_horizontalOffset, 0, maxPixels);
             _hScroll.Enabled = maxPixels > 0;
@@ -940,6 +950,12 @@ public sealed class TextCanvas : Control
             _firstVisibleLine = _caret.Line;
         else if (_caret.Line >= _firstVisibleLine + visibleLines)
             _firstVisibleLine = _caret.Line - visibleLines + 1;
+        int caretX = MeasureColumns(ExpandTabs(_document?.GetLineText(_caret.Line) ?? string.Empty), 0, _caret.Column);
+        int textWidth = Math.Max(1, PaintWidth - _gutterWidth - TextPadding - TextRightPadding);
+        if (caretX < _horizontalOffset)
+            _horizontalOffset = caretX;
+        else if (caretX > _horizontalOffset + textWidth)
+            _horizontalOffset = caretX - textWidth;
         UpdateScrollBars();
     }
 
@@ -1344,6 +1360,9 @@ public sealed class TextCanvas : Control
             return;
 
         long start = PreviousCharStart(offset);
+        long beforeStart = PreviousCharStart(start);
+        if (GetTextRange(start, offset - start) == "\n" && GetTextRange(beforeStart, start - beforeStart) == "\r")
+            start = beforeStart;   // \r\n is one line break
         _editor.Delete(start, (int)(offset - start), start);
         SetCaretByByteOffset(start);
         AfterEdit();
@@ -1366,6 +1385,9 @@ public sealed class TextCanvas : Control
         long end = NextCharStart(offset);
         if (end <= offset)
             return;
+        long afterEnd = NextCharStart(end);
+        if (GetTextRange(offset, end - offset) == "\r" && GetTextRange(end, afterEnd - end) == "\n")
+            end = afterEnd;   // \r\n is one line break
 
         _editor.Delete(offset, (int)(end - offset), offset);
         SetCaretByByteOffset(offset);
@@ -1599,7 +1621,7 @@ public sealed class TextCanvas : Control
         for (int length = 1; length <= maximum; length++)
         {
             string decoded = _document.BufferEncoding.GetString(bytes, maximum - length, length);
-            if (decoded.Length == 1 && decoded[0] != '\uFFFD')
+            if ((decoded.Length == 1 && decoded[0] != '\uFFFD') || (decoded.Length == 2 && char.IsSurrogatePair(decoded[0], decoded[1])))
                 return offset - length;
         }
         return offset - 1;
@@ -1614,7 +1636,7 @@ public sealed class TextCanvas : Control
         for (int length = 1; length <= maximum; length++)
         {
             string decoded = _document.BufferEncoding.GetString(bytes, 0, length);
-            if (decoded.Length == 1 && decoded[0] != '\uFFFD')
+            if ((decoded.Length == 1 && decoded[0] != '\uFFFD') || (decoded.Length == 2 && char.IsSurrogatePair(decoded[0], decoded[1])))
                 return offset + length;
         }
         return offset + 1;
