@@ -481,6 +481,23 @@ public sealed class MainFormTests : IDisposable
         Assert.Contains("标签 2/2", again.StatusTextForTest);
         Assert.Equal("unsaved", Text(again));
         Assert.True(again.ActiveDocumentForTest!.IsDirty);
+        Assert.Null(again.ActiveDocumentForTest!.FilePath);        // still untitled: Save asks where, never into the session folder
+
+        Click(again, "上一个标签");
+        Canvas(again).InsertString("!");
+        Answer(dialog =>                                          // keep both tabs' changes unsaved
+        {
+            dialog.DialogResult = DialogResult.No;
+            Reply(DialogResult.No);
+            return true;
+        });
+        again.Close();
+        Pump();
+        var third = Start();
+        Assert.Equal(a, third.ActiveDocumentForTest!.FilePath);   // unsaved edits of a file still belong to it
+        Assert.True(third.ActiveDocumentForTest!.IsDirty);
+        Click(third, "保存(&S)");
+        Assert.Equal("one\r\ntwo\r\n3!three", System.IO.File.ReadAllText(a));
 
         var settings = AppSettings.Load();
         settings.SaveSessionOnExit = false;

@@ -60,6 +60,7 @@ internal static class SelfTest
         canvas.SetDocument(document);
         canvas.WordWrap = true;
         for (int pump = 0; pump < 10; pump++) { Application.DoEvents(); Thread.Sleep(40); }
+        canvas.NotifyContentChanged();   // 同主窗口在 IndexCompleted 时所做：按建好的索引重算折行与滚动条
 
         report.Add("file        = " + sourcePath);
         report.Add($"lines       = {document.LineCount}");
@@ -616,6 +617,7 @@ internal static class SelfTest
         var baseline = Stopwatch.StartNew();
         long baselineLines = 0;
         var samples = new List<(long Line, string Text)>();
+        var baselineEncoding = Encoding.UTF8;
         using (var reader = new StreamReader(path, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1 << 20))
         {
             while (reader.ReadLine() is { } line)
@@ -626,15 +628,19 @@ internal static class SelfTest
                 }
                 baselineLines++;
             }
+            baselineEncoding = reader.CurrentEncoding;
         }
         baseline.Stop();
 
-        if (fileSize > 0)
+        int unit = baselineEncoding.GetByteCount("\n");   // UTF-16/32 的换行占 2/4 个字节
+        if (fileSize >= unit)
         {
             using var tail = File.OpenRead(path);
-            tail.Seek(-1, SeekOrigin.End);
-            int last = tail.ReadByte();
-            if (last == '\n' || last == '\r') baselineLines++;
+            tail.Seek(-unit, SeekOrigin.End);
+            var lastUnit = new byte[unit];
+            tail.Read(lastUnit, 0, unit);
+            string last = baselineEncoding.GetString(lastUnit);
+            if (last == "\n" || last == "\r") baselineLines++;
         }
 
         report.AppendLine($"基准扫描耗时: {baseline.Elapsed.TotalMilliseconds:F1} ms，行数 {baselineLines:N0}");

@@ -19,7 +19,7 @@ public sealed class AboutDialog : Form
         ShowInTaskbar = false;
         AutoScaleMode = AutoScaleMode.None;
         BackColor = Color.FromArgb(252, 252, 252);
-        Font = new Font(Loc.UiFontFamily(), 9f);
+        Font = OwnFont(new Font(Loc.UiFontFamily(), 9f));
 
         float scale = Rendering.DpiHelper.Of(this) / 96f;
         int S(int value) => (int)Math.Round(value * scale);

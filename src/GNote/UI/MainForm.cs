@@ -458,6 +458,8 @@ public sealed class MainForm : Form
             if (answer == DialogResult.Cancel)
             {
                 e.Cancel = true;
+                _indexTimer.Start();
+                _sessionTimer.Start();
                 return;
             }
             if (answer == DialogResult.Yes)
@@ -466,6 +468,8 @@ public sealed class MainForm : Form
                 if (!SaveDocument())
                 {
                     e.Cancel = true;
+                    _indexTimer.Start();
+                    _sessionTimer.Start();
                     return;
                 }
             }
@@ -618,7 +622,7 @@ public sealed class MainForm : Form
         if (preview)
         {
             _preview.Theme = _theme;
-            _preview.SetFont(_settings.FontFamily, _settings.FontPixels);
+            _preview.SetFont(_settings.FontFamily, _canvas.FontPixels);
             _preview.Load(tab!.Document);
             _findPanel.Visible = false;
             _preview.BringToFront();
@@ -1257,6 +1261,7 @@ public sealed class MainForm : Form
                 }
                 else if (tab.Document.TotalLength > 0)
                 {
+                    tabState.Path = tab.Document.FilePath;   // 快照只存内容，标签仍属原文件
                     tabState.SnapshotFile = SessionStore.WriteSnapshot(i, tab.Document);
                 }
                 session.Tabs.Add(tabState);
@@ -1281,7 +1286,7 @@ public sealed class MainForm : Form
             try
             {
                 TextDocument? document = null;
-                if (saved.Path is not null && File.Exists(saved.Path))
+                if (saved.SnapshotFile is null && saved.Path is not null && File.Exists(saved.Path))
                 {
                     document = TextDocument.Open(saved.Path);
                 }
@@ -1291,6 +1296,7 @@ public sealed class MainForm : Form
                     if (File.Exists(snapshot))
                     {
                         document = TextDocument.Open(snapshot);
+                        document.FilePath = saved.Path;   // 保存写回原文件（无标题则另存为），不写进会话目录
                         document.IsDirty = true;   // 快照内容从未写回原文件
                     }
                 }
@@ -1455,6 +1461,7 @@ public sealed class MainForm : Form
         if (disposing)
         {
             _indexTimer.Dispose();
+            _sessionTimer.Dispose();
             _canvas.Dispose();
             _formatBar.Dispose();
             _tabs.Dispose();

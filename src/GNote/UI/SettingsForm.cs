@@ -352,7 +352,9 @@ public sealed class SettingsForm : Form
     private void RefreshTexts()
     {
         Loc.ApplyTo(this, includeSelf: true);
+        var previousFont = Font;
         Font = new Font(Loc.UiFontFamily(), 9.0F);
+        previousFont.Dispose();
         _loading = true;
         FillFontChoices();
         FillEncodingChoices();
@@ -448,6 +450,8 @@ public sealed class SettingsForm : Form
     {
         var ok = FileAssociationService.Unregister(FileAssociationService.CommonExtensions);
         _associationsChanged = true;
+        for (var i = 0; ok && i < _extensions.Items.Count; i++)
+            _extensions.SetItemChecked(i, false);
         SetStatus(ok ? Loc.TS("已移除本程序写入的关联项。") : Loc.TS("移除失败，可能部分注册表项被占用。"), !ok);
     }
 

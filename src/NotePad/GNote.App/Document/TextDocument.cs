@@ -18,7 +18,7 @@ public sealed class TextDocument : IDisposable
     }
 
     public PieceTable Buffer { get; private set; }
-    public string? FilePath { get; private set; }
+    public string? FilePath { get; internal set; }
     public TextEncodingKind EncodingKind { get; set; }
     public Encoding BufferEncoding { get; private set; }
     public bool IsDirty { get; set; }
