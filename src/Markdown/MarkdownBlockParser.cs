@@ -90,6 +90,7 @@ internal static class MarkdownBlockParser
                 {
                     string candidate = lines[index].Trim();
                     if (candidate.Length == 0 || IsBlockStart(candidate)) break;
+                    if (paragraphSources.Count == 1 && TrySetextUnderline(candidate, out _)) break;   // 留给下面的 Setext 标题判断
                     paragraphSources.Add(candidate);
                     index++;
                 }

@@ -8,7 +8,7 @@ namespace GNote.Tests;
 
 public class MarkdownViewTests
 {
-    private const string Sample = "# 标题一\n\n段落 **粗体** 与 [链接](https://example.com)。\n\n- 第一项\n- 第二项\n\n1. 有序\n\n> 引用\n\n```\nint x = 1;\nreturn x;\n```\n\n| 列A | 列B |\n| --- | --- |\n| a1 | b1 |\n";
+    private const string Sample = "# 标题一\n\n段落 **粗体** 与 [链接](https://example.com)。\n\n- 第一项\n- 第二项\n\n1. 有序\n\n> 引用\n\n```\nint x = 1;\nreturn x;\n```\n\n| 列A | 列B |\n| --- | --- |\n| a1 | b1 |\n\n标题二\n===\n";
 
     [Fact]
     public void LoadLaysOutHeadingsListsCodeAndTable()
@@ -17,6 +17,7 @@ public class MarkdownViewTests
         {
             var samples = view.DiagnosticSamples(100).ToList();
             Assert.Contains(samples, s => s.Contains("heading") && s.Contains("标题一"));
+            Assert.Contains(samples, s => s.Contains("heading") && s.EndsWith("标题二"));   // setext: the === line makes it a heading
             Assert.Contains(samples, s => s.Contains("text") && s.Contains("段落 粗体 与 链接。"));
             Assert.Contains(samples, s => s.Contains("list") && s.Contains("• 第二项"));
             Assert.Contains(samples, s => s.Contains("list") && s.Contains("1. 有序"));

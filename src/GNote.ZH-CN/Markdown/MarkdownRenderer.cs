@@ -48,7 +48,7 @@ internal sealed class MarkdownRenderer : IDisposable
 
     private readonly FontMetrics _metrics = new FontMetrics();
     private readonly Dictionary<(FontStyle Style, int Pixels, bool Mono), Font> _fonts = new Dictionary<(FontStyle, int, bool), Font>();
-    private readonly Dictionary<(int FontKey, string Text), float> _textWidths = new Dictionary<(int, string), float>();
+    private readonly Dictionary<(Font Font, string Text), float> _textWidths = new Dictionary<(Font, string), float>();
     private readonly List<MdLine> _lines = new List<MdLine>();
     private string _family = "Microsoft YaHei UI";
     private float _basePixels = 17f;
@@ -464,7 +464,7 @@ internal sealed class MarkdownRenderer : IDisposable
 
     private float MeasureCached(Font font, string text)
     {
-        var key = (font.GetHashCode(), text);
+        var key = (font, text);
         if (_textWidths.TryGetValue(key, out float width))
         {
             return width;
