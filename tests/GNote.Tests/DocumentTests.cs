@@ -168,6 +168,35 @@ public class DocumentTests
         }
     }
 
+    /// <summary>超过 2GB 的底稿（保存后重新指向的文件可以这么大）整个可读，在 2GB 之后插入也不丢字节。</summary>
+    [Fact]
+    public void PieceTableKeepsABaseFileOver2GB()
+    {
+        var path = TempPath();
+        try
+        {
+            using (var stream = new FileStream(path, FileMode.Create))
+            {
+                stream.SetLength(int.MaxValue + 10L); // 稀疏文件，不真的写 2GB
+                stream.Position = stream.Length - 4;
+                stream.Write(Encoding.ASCII.GetBytes("TAIL"), 0, 4);
+            }
+            using var source = FileSource.Open(path);
+            Assert.Equal(source.Length, new PieceTable(source).Length);
+            var table = new PieceTable(null);
+            table.Rebind(source, 0);
+            table.Insert(source.Length - 4, Encoding.ASCII.GetBytes("x"));
+            var tail = new byte[5];
+            Assert.Equal(source.Length + 1, table.Length);
+            Assert.Equal(5, table.Read(table.Length - 5, tail));
+            Assert.Equal("xTAIL", Encoding.ASCII.GetString(tail));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     private static void AssertMatchesFreshScan(TextDocument document)
     {
         var bytes = new byte[document.TotalLength];

@@ -14,9 +14,10 @@ public sealed class PieceTable
         _base = baseSource;
         if (baseSource is not null && baseSource.Length > baseStart)
         {
-            var len = baseSource.Length - baseStart;
-            _pieces.Add(new Piece { Kind = PieceKind.Base, Start = baseStart, Length = (int)Math.Min(int.MaxValue, len) });
-            Length = Math.Min(int.MaxValue, len);
+            // 片段长度是 int：超过 2GB 的底稿分成首尾相接的几个片段
+            for (long start = baseStart; start < baseSource.Length; start += int.MaxValue)
+                _pieces.Add(new Piece { Kind = PieceKind.Base, Start = start, Length = (int)Math.Min(int.MaxValue, baseSource.Length - start) });
+            Length = baseSource.Length - baseStart;
         }
         RebuildStarts();
     }
@@ -79,9 +80,9 @@ public sealed class PieceTable
         _pieces.Clear();
         if (baseSource is not null && baseSource.Length > baseStart)
         {
-            var len = baseSource.Length - baseStart;
-            _pieces.Add(new Piece { Kind = PieceKind.Base, Start = baseStart, Length = (int)Math.Min(int.MaxValue, len) });
-            Length = Math.Min(int.MaxValue, len);
+            for (long start = baseStart; start < baseSource.Length; start += int.MaxValue)
+                _pieces.Add(new Piece { Kind = PieceKind.Base, Start = start, Length = (int)Math.Min(int.MaxValue, baseSource.Length - start) });
+            Length = baseSource.Length - baseStart;
         }
         else
         {
@@ -177,7 +178,7 @@ public sealed class PieceTable
         {
             var left = _pieces[i];
             var right = _pieces[i + 1];
-            if (left.Kind == right.Kind && left.Start + left.Length == right.Start)
+            if (left.Kind == right.Kind && left.Start + left.Length == right.Start && left.Length <= int.MaxValue - right.Length)
             {
                 _pieces[i] = new Piece
                 {
