@@ -197,6 +197,33 @@ public class DocumentTests
         }
     }
 
+    /// <summary>ReplaceWith 之后，行数、行起点与读出的行都来自新缓冲区，编码随之更换，文档标为已修改。</summary>
+    [Fact]
+    public void ReplaceWithReindexesTheNewText()
+    {
+        string path = TempPath(), other = TempPath();
+        try
+        {
+            File.WriteAllText(path, "one\r\ntwo");
+            File.WriteAllText(other, "first line\nb\nc\nd", new UTF8Encoding(true));
+            using var document = OpenIndexed(path);
+            Assert.Equal("two", document.GetLineText(1));
+            using var replacement = OpenIndexed(other);
+            using var indexed = new ManualResetEventSlim();
+            document.IndexCompleted += (_, _) => indexed.Set();
+            document.ReplaceWith(replacement);
+            Assert.True(indexed.Wait(10_000));
+            Assert.Equal(4, document.LineCount);
+            Assert.Equal("b", document.GetLineText(1));
+            Assert.Equal((TextEncodingKind.Utf8Bom, true), (document.EncodingKind, document.IsDirty));
+        }
+        finally
+        {
+            File.Delete(path);
+            File.Delete(other);
+        }
+    }
+
     private static void AssertMatchesFreshScan(TextDocument document)
     {
         var bytes = new byte[document.TotalLength];

@@ -416,7 +416,13 @@ public sealed class TextDocument : IDisposable
 
     public void ReplaceWith(TextDocument other)
     {
+        StopIndexing();
+        _lineReader = null;
         Buffer = other.Buffer;
+        BufferEncoding = other.BufferEncoding;
+        EncodingKind = other.EncodingKind;
+        IsDirty = true;
+        StartIndexing();
     }
 
     public void Dispose()
