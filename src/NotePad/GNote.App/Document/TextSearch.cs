@@ -99,7 +99,9 @@ public static class TextSearch
         if (regex is not null)
         {
             var match = regex.Match(text, Math.Min(from, text.Length));
-            if (!match.Success || match.Length == 0)
+            while (match.Success && match.Length == 0)
+                match = match.NextMatch();
+            if (!match.Success)
                 return false;
             index = match.Index;
             length = match.Length;
