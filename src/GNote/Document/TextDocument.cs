@@ -224,8 +224,7 @@ public sealed class TextDocument : IDisposable
     {
         if (_disposed || IsReadOnly || string.IsNullOrEmpty(text))
             return;
-        var bytes = BufferEncoding.GetBytes(text);
-        InsertBytes(offset, bytes);
+        InsertBytes(offset, BufferEncoding.GetBytes(text));
     }
 
     public void InsertBytes(long offset, ReadOnlySpan<byte> bytes)
@@ -270,20 +269,20 @@ public sealed class TextDocument : IDisposable
         var afterCr = false;
         while (remaining > 0)
         {
-            var want = (int)Math.Min(buffer.Length, remaining);
+            var want = Math.Min(buffer.Length, remaining);
             var read = Buffer.Read(position, buffer.AsSpan(0, want));
             if (read <= 0)
                 break;
             for (var i = 0; i < read; i++)
             {
                 var b = buffer[i];
-                if (b == (byte)'\n')
+                if (b == '\n')
                 {
                     if (!afterCr)
                         count++;
                     afterCr = false;
                 }
-                else if (b == (byte)'\r')
+                else if (b == '\r')
                 {
                     count++;
                     afterCr = true;
