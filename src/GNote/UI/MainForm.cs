@@ -14,8 +14,6 @@ public sealed class MainForm : Form
     [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
     private static extern int SetWindowTheme(nint hWnd, string? subAppName, string? subIdList);
 
-    private const long PreviewSizeLimitBytes = 2 * 1024 * 1024;
-
     private readonly TextCanvas _canvas = new();
     private readonly MarkdownView _preview = new();
     private readonly ToolStrip _formatBar = new();
@@ -42,7 +40,7 @@ public sealed class MainForm : Form
     private bool _applyingView;
     private ToolStripMenuItem? _recentMenu;
     private readonly List<(ToolStripButton Button, ToolbarIcons.Kind Kind)> _formatButtons = [];
-    private string? _associationHint;
+    private string? _statusHint;
     private readonly List<Font> _uiFonts = [];
 
     public MainForm(string[] args)
@@ -188,7 +186,7 @@ public sealed class MainForm : Form
         ApplyLocalization();
         if (dialog.AssociationsChanged)
         {
-            _associationHint = "文件关联已更新";
+            _statusHint = "文件关联已更新";
             UpdateStatus();
         }
     }
@@ -422,7 +420,7 @@ public sealed class MainForm : Form
             ? _settings.AssociatedExtensions
             : [.. FileAssociationService.CommonExtensions];
         var ok = FileAssociationService.Register(Application.ExecutablePath, extensions);
-        _associationHint = ok ? "已注册到「打开方式」，可在文件右键菜单中选用" : "文件关联注册失败";
+        _statusHint = ok ? "已注册到「打开方式」，可在文件右键菜单中选用" : "文件关联注册失败";
         UpdateStatus();
         if (ok)
         {
@@ -598,11 +596,11 @@ public sealed class MainForm : Form
     {
         var tab = _workspace.Active;
         var preview = tab is { Preview: true, Document.FilePath: not null };
-        if (preview && tab!.Document.TotalLength > PreviewSizeLimitBytes)
+        if (preview && tab!.Document.TotalLength > MarkdownDetector.MaxRenderBytes)
         {
             tab.Preview = false;
             preview = false;
-            _associationHint = "文件超过 2 MB，已改用源码视图";
+            _statusHint = "文件超过 2 MB，已改用源码视图";
         }
         _applyingView = true;
         try
@@ -657,19 +655,19 @@ public sealed class MainForm : Form
         {
             if (tab.Document.IsBinary)
             {
-                _associationHint = "二进制文件无法预览";
+                _statusHint = "二进制文件无法预览";
                 SyncPreviewItem(false);
                 UpdateStatus();
                 return;
             }
-            if (tab.Document.TotalLength > PreviewSizeLimitBytes)
+            if (tab.Document.TotalLength > MarkdownDetector.MaxRenderBytes)
             {
-                _associationHint = "文件超过 2 MB，已改用源码视图";
+                _statusHint = "文件超过 2 MB，已改用源码视图";
                 SyncPreviewItem(false);
                 UpdateStatus();
                 return;
             }
-            _associationHint = null;
+            _statusHint = null;
         }
         tab.Preview = enabled;
         ApplyViewMode();
@@ -741,7 +739,7 @@ public sealed class MainForm : Form
             tab.Preview = _settings.AutoPreviewMarkdown
                 && MarkdownDetector.IsMarkdown(path)
                 && !document.IsBinary
-                && document.TotalLength <= PreviewSizeLimitBytes;
+                && document.TotalLength <= MarkdownDetector.MaxRenderBytes;
             LoadTab(tab);
             _recent.Add(path);
             _recent.Save();
@@ -977,9 +975,9 @@ public sealed class MainForm : Form
         {
             _indexLabel.Text = Loc.Format("索引中 {0}%", $"{document.IndexProgress * 100f:F0}");
         }
-        else if (_associationHint is not null)
+        else if (_statusHint is not null)
         {
-            _indexLabel.Text = Loc.TS(_associationHint);
+            _indexLabel.Text = Loc.TS(_statusHint);
         }
         else if (document.IsBinary)
         {
@@ -1003,7 +1001,7 @@ public sealed class MainForm : Form
     {
         var document = tab.Document;
         return !document.IsBinary
-            && document.TotalLength <= PreviewSizeLimitBytes
+            && document.TotalLength <= MarkdownDetector.MaxRenderBytes
             && MarkdownDetector.IsMarkdown(document.FilePath ?? tab.DisplayPath);
     }
 
@@ -1371,8 +1369,8 @@ public sealed class MainForm : Form
 
     private void ResetZoom()
     {
-        _canvas.SetFontPixels(17f);
-        _preview.SetFont(_settings.FontFamily, 17f);
+        _canvas.SetFontPixels(AppSettings.DefaultFontPixels);
+        _preview.SetFont(_settings.FontFamily, AppSettings.DefaultFontPixels);
     }
 
     private void ApplyWordWrap(bool enabled)
