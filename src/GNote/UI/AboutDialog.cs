@@ -108,9 +108,9 @@ public sealed class AboutDialog : Form
 
     private static string CurrentVersion()
     {
-        var v = System.Windows.Forms.Application.ProductVersion;
-        int plus = v.IndexOf('+', StringComparison.Ordinal);
-        return plus > 0 ? v[..plus] : v;
+        var version = Application.ProductVersion;
+        int plus = version.IndexOf('+', StringComparison.Ordinal);
+        return plus > 0 ? version[..plus] : version;
     }
 
     private int AddParagraph(string text, int x, int y, int width, Font font, Color? color = null)
@@ -193,8 +193,7 @@ public sealed class AboutDialog : Form
 
     private static int MeasureWidth(string text, Font font)
     {
-        const TextFormatFlags flags = TextFormatFlags.NoPadding;
-        return TextRenderer.MeasureText(text, font, new Size(int.MaxValue, 0), flags).Width;
+        return TextRenderer.MeasureText(text, font, new Size(int.MaxValue, 0), TextFormatFlags.NoPadding).Width;
     }
 
     private Font OwnFont(Font font)

@@ -57,7 +57,7 @@ public sealed class SettingsForm : Form
     public SettingsForm(AppSettings current)
     {
         _working = current.Clone();
-        _startupLanguage = GNote.App.Loc.LanguageCode;
+        _startupLanguage = Loc.LanguageCode;
         Text = "设置";
         Icon = AppIcon.Shared;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -381,7 +381,7 @@ public sealed class SettingsForm : Form
         _showLineNumbers.Checked = _working.ShowLineNumbers;
         _wordWrap.Checked = _working.WordWrap;
         _autoPreview.Checked = _working.AutoPreviewMarkdown;
-        _tabSize.Value = (decimal)Math.Clamp(_working.TabSize, 1, 16);
+        _tabSize.Value = Math.Clamp(_working.TabSize, 1, 16);
         var encodingIndex = 0;
         for (var index = 0; index < _encoding.Items.Count; index++)
         {
@@ -394,7 +394,7 @@ public sealed class SettingsForm : Form
         _encoding.SelectedIndex = encodingIndex;
         _restoreSession.Checked = _working.RestoreSession;
         _saveSessionOnExit.Checked = _working.SaveSessionOnExit;
-        _recentCount.Value = (decimal)Math.Clamp(_working.RecentFileCount, 0, 30);
+        _recentCount.Value = Math.Clamp(_working.RecentFileCount, 0, 30);
         var languageIndex = 0;
         for (var index = 0; index < Loc.Languages.Length; index++)
             if (string.Equals(Loc.Languages[index].Code, _working.Language, StringComparison.OrdinalIgnoreCase)) { languageIndex = index; break; }

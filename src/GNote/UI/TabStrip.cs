@@ -7,7 +7,7 @@ using GNote.Workspace;
 namespace GNote.UI;
 
 /// <summary>
-/// Editor Tabs (Multi-File-Editing, R8): renders the tab strip above the editing area,
+/// Editor tabs: renders the tab strip above the editing area,
 /// hit-tests clicks and close buttons and forwards them as events; it holds no
 /// document state — all tabs live in the <c>DocumentWorkspace</c>. The owner wires
 /// the events and re-attaches after workspace-wide replacements.
@@ -233,9 +233,9 @@ public sealed class TabStrip : Control
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Rectangle b = item.Close;
-            int m = 5;
-            g.DrawLine(pen, b.Left + m, b.Top + m, b.Right - m, b.Bottom - m);
-            g.DrawLine(pen, b.Right - m, b.Top + m, b.Left + m, b.Bottom - m);
+            int inset = 5;
+            g.DrawLine(pen, b.Left + inset, b.Top + inset, b.Right - inset, b.Bottom - inset);
+            g.DrawLine(pen, b.Right - inset, b.Top + inset, b.Left + inset, b.Bottom - inset);
         }
     }
 

@@ -84,8 +84,8 @@ internal static class ToolbarIcons
                     for (int i = 0; i < 3; i++)
                     {
                         float y = (4.3f + i * 3.7f) * unit;
-                        var number = new RectangleF(0, y - 2.8f * unit, 5.2f * unit, 5.6f * unit);
-                        g.DrawString((i + 1).ToString(), numberFont, fill, number, numberFormat);
+                        var numberBox = new RectangleF(0, y - 2.8f * unit, 5.2f * unit, 5.6f * unit);
+                        g.DrawString((i + 1).ToString(), numberFont, fill, numberBox, numberFormat);
                         g.DrawLine(pen, 7.2f * unit, y, 14f * unit, y);
                     }
                 }
@@ -163,16 +163,16 @@ internal static class ToolbarIcons
     /// <summary>Rounded rectangle; the corner diameter is clamped to the smaller side.</summary>
     private static void AddRoundedRect(GraphicsPath path, float x, float y, float width, float height, float radius)
     {
-        float r = Math.Min(radius * 2, Math.Min(width, height));
-        if (r <= 0.5f)
+        float diameter = Math.Min(radius * 2, Math.Min(width, height));
+        if (diameter <= 0.5f)
         {
             path.AddRectangle(new RectangleF(x, y, width, height));
             return;
         }
-        path.AddArc(x, y, r, r, 180, 90);
-        path.AddArc(x + width - r, y, r, r, 270, 90);
-        path.AddArc(x + width - r, y + height - r, r, r, 0, 90);
-        path.AddArc(x, y + height - r, r, r, 90, 90);
+        path.AddArc(x, y, diameter, diameter, 180, 90);
+        path.AddArc(x + width - diameter, y, diameter, diameter, 270, 90);
+        path.AddArc(x + width - diameter, y + height - diameter, diameter, diameter, 0, 90);
+        path.AddArc(x, y + height - diameter, diameter, diameter, 90, 90);
         path.CloseFigure();
     }
 
