@@ -19,9 +19,9 @@ internal static class MarkdownActions
         int suffixBytes = document.BufferEncoding.GetByteCount(suffix);
         if (start >= prefixBytes && end + suffixBytes <= document.Buffer.Length)
         {
-            string surround = canvas.GetTextRange(start - prefixBytes, prefixBytes);
+            string head = canvas.GetTextRange(start - prefixBytes, prefixBytes);
             string tail = canvas.GetTextRange(end, suffixBytes);
-            if (surround == prefix && tail == suffix)
+            if (head == prefix && tail == suffix)
             {
                 string inner = canvas.GetTextRange(start, end - start);
                 canvas.ReplaceOffsets(start - prefixBytes, end + suffixBytes, inner, start - prefixBytes);
@@ -112,7 +112,7 @@ internal static class MarkdownActions
         if (end > start)
         {
             string text = canvas.GetTextRange(start, end - start);
-            string wrapped = $"[{text}]({"https://"})";
+            string wrapped = $"[{text}](https://)";
             canvas.ReplaceOffsets(start, end, wrapped, start);
             long urlStart = start + document.BufferEncoding.GetByteCount("[" + text + "](");
             canvas.SelectByteRange(urlStart, urlStart + "https://".Length);

@@ -417,7 +417,7 @@ internal sealed class MarkdownRenderer : IDisposable
                         tokens.Add((text.Substring(pending, i - pending), r));
                     }
 
-                    tokens.Add((text.Substring(i, (i + 1) - i), r));
+                    tokens.Add((text.Substring(i, 1), r));
                     i++;
                     pending = i;
                     continue;
