@@ -64,16 +64,15 @@ public static class FileAssociationService
         public int oaifInFlags;
     }
 
-    [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHOpenWithDialog(nint hwndParent, ref OPENASINFO poainfo);
 
-    [System.Runtime.InteropServices.DllImport("shell32.dll")]
+    [DllImport("shell32.dll")]
     private static extern void SHChangeNotify(int eventId, int flags, nint item1, nint item2);
 
     private static string ProgIdFor(string extension)
     {
-        var suffix = extension.ToLowerInvariant();
-        return ProgIdPrefix + suffix;
+        return ProgIdPrefix + extension.ToLowerInvariant();
     }
 
     private static string? IconPathFor(string exePath, string extension)
@@ -133,7 +132,7 @@ public static class FileAssociationService
                 openWith.DeleteValue(LegacyProgId, throwOnMissingValue: false);
             }
 
-            root.DeleteSubKeyTree(@"Applications\GNote.exe", throwOnMissingSubKey: false);
+            root.DeleteSubKeyTree(@"Applications\" + AppExecutable, throwOnMissingSubKey: false);
             NotifyShell();
             return true;
         }
@@ -178,7 +177,7 @@ public static class FileAssociationService
             }
 
             root.DeleteSubKeyTree(LegacyProgId, throwOnMissingSubKey: false);
-            root.DeleteSubKeyTree(@"Applications\GNote.exe", throwOnMissingSubKey: false);
+            root.DeleteSubKeyTree(@"Applications\" + AppExecutable, throwOnMissingSubKey: false);
 
             NotifyShell();
             return true;

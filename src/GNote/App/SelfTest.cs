@@ -160,9 +160,9 @@ internal static class SelfTest
         report.Add($"layout lines = {view.DiagnosticLineCount}");
         report.Add($"total height = {view.DiagnosticTotalHeight:F0}");
         report.Add($"scroll max   = {view.DiagnosticScrollMaximum}");
-        foreach (string sample2 in view.DiagnosticSamples(36))
+        foreach (string layoutLine in view.DiagnosticSamples(36))
         {
-            report.Add("  " + sample2);
+            report.Add("  " + layoutLine);
         }
 
         SaveSnapshot(view, snapshot);
@@ -460,8 +460,8 @@ internal static class SelfTest
         report.Add("5 code     : " + All());
 
         // 6. 表格：在空选区处插入
-        long end6 = document.Buffer.Length;
-        canvas.SelectByteRange(end6, end6);
+        long documentEnd = document.Buffer.Length;
+        canvas.SelectByteRange(documentEnd, documentEnd);
         GNote.Markdown.MarkdownActions.InsertTable(canvas);
         report.Add("6 table    : " + All());
 
@@ -652,13 +652,13 @@ internal static class SelfTest
             ok = false;
         }
 
-        foreach (var (Line, Text) in samples)
+        foreach (var (line, expected) in samples)
         {
-            string actual = document.GetLineText(Line);
-            if (actual != Text)
+            string actual = document.GetLineText(line);
+            if (actual != expected)
             {
-                report.AppendLine($"FAIL 第 {Line:N0} 行不一致");
-                report.AppendLine("  期望: " + Clip(Text));
+                report.AppendLine($"FAIL 第 {line:N0} 行不一致");
+                report.AppendLine("  期望: " + Clip(expected));
                 report.AppendLine("  实际: " + Clip(actual));
                 ok = false;
                 break;

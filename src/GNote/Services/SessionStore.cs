@@ -18,7 +18,7 @@ public sealed class SessionTabState
     public long FirstVisibleLine { get; set; }
     public int HorizontalOffset { get; set; }
 
-    /// <summary>Encoding code of the disk file (TextEncoding.ToCode()).</summary>
+    /// <summary>Encoding of the disk file (the name of its TextEncodingKind).</summary>
     public string Encoding { get; set; } = "Utf8";
 
     public string Eol { get; set; } = "\r\n";
