@@ -846,7 +846,7 @@ public sealed class TextCanvas : Control
                 MoveCaret(_caret.Line, 0, e.Shift);
                 break;
             case Keys.End:
-                MoveCaret(_caret.Line, CurrentLineLength(_caret.Line), e.Shift);
+                MoveCaret(_caret.Line, LineLength(_caret.Line), e.Shift);
                 break;
             case Keys.A when e.Control:
                 SelectAllText();
@@ -869,14 +869,14 @@ public sealed class TextCanvas : Control
             if (line > 0)
             {
                 line--;
-                column = CurrentLineLength(line);
+                column = LineLength(line);
             }
             else
             {
                 column = 0;
             }
         }
-        else if (column > CurrentLineLength(line))
+        else if (column > LineLength(line))
         {
             if (line < _document!.LineCount - 1)
             {
@@ -885,7 +885,7 @@ public sealed class TextCanvas : Control
             }
             else
             {
-                column = CurrentLineLength(line);
+                column = LineLength(line);
             }
         }
         MoveCaret(line, column, extendSelection);
@@ -895,7 +895,7 @@ public sealed class TextCanvas : Control
     {
         if (_document is null) return;
         line = Math.Clamp(line, 0, Math.Max(0L, _document.LineCount - 1L));
-        column = Math.Clamp(column, 0, CurrentLineLength(line));
+        column = Math.Clamp(column, 0, LineLength(line));
 
         if (extendSelection)
         {
@@ -916,7 +916,7 @@ public sealed class TextCanvas : Control
         CaretChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private int CurrentLineLength(long line)
+    private int LineLength(long line)
     {
         if (_document is null) return 0;
         if (!_document.TryGetLineOffset(line, out long offset)) return 0;
@@ -993,7 +993,7 @@ public sealed class TextCanvas : Control
         if (e.Clicks >= 3)
         {
             _anchor = new TextPosition(hit.Line, 0);
-            _caret = new TextPosition(hit.Line, CurrentLineLength(hit.Line));
+            _caret = new TextPosition(hit.Line, LineLength(hit.Line));
             _hasSelection = true;
             _dragSelecting = true;
         }
@@ -1025,8 +1025,7 @@ public sealed class TextCanvas : Control
             _dragSelecting = false;
             return;
         }
-        TextPosition hit = HitTest(e.X, e.Y);
-        _caret = hit;
+        _caret = HitTest(e.X, e.Y);
         _hasSelection = _anchor != _caret;
         EnsureCaretVisible();
         Invalidate();
@@ -1226,8 +1225,8 @@ public sealed class TextCanvas : Control
 
         int left = MeasureColumns(text, start, lo);
         int right = MeasureColumns(text, start, Math.Min(end, lo + 1));
-        int mid2 = (left + right) / 2;
-        return targetX >= mid2 ? Math.Min(end, lo + 1) : lo;
+        int midX = (left + right) / 2;
+        return targetX >= midX ? Math.Min(end, lo + 1) : lo;
     }
 
     private bool HandleEditKey(KeyEventArgs e)
@@ -1406,8 +1405,7 @@ public sealed class TextCanvas : Control
     {
         if (!_hasSelection || _document is null) return string.Empty;
         if (!TryGetSelectionByteRange(out long start, out long end) || end <= start) return string.Empty;
-        byte[] bytes = ReadBytes(start, (int)(end - start));
-        return _document.BufferEncoding.GetString(bytes);
+        return _document.BufferEncoding.GetString(ReadBytes(start, (int)(end - start)));
     }
 
     public void Cut()
@@ -1502,9 +1500,9 @@ public sealed class TextCanvas : Control
     public void SelectAllText()
     {
         if (_document is null) return;
-        _anchor = new TextPosition(0, 0);
+        _anchor = TextPosition.Zero;
         long lastLine = Math.Max(0L, _document.LineCount - 1);
-        _caret = new TextPosition(lastLine, CurrentLineLength(lastLine));
+        _caret = new TextPosition(lastLine, LineLength(lastLine));
         _hasSelection = _anchor != _caret;
         UpdateScrollBars();
         Invalidate();
@@ -1598,7 +1596,7 @@ public sealed class TextCanvas : Control
         if (offset >= _document.Buffer.Length)
         {
             long last = Math.Max(0L, _document.LineCount - 1L);
-            return new TextPosition(last, CurrentLineLength(last));
+            return new TextPosition(last, LineLength(last));
         }
 
         if (!_document.TryGetLineOfOffset(offset, out long line, out long lineOffset))
